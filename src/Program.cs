@@ -140,15 +140,14 @@ namespace GarroRel
             bool valid = false;
             cred = new MQTTBrokerCredentials();
 
-            // JSON is parsed outside the try block, so malformed JSON throws to the caller instead
-            // of returning false. A missing azureiot field makes str null, and the method returns
-            // false.
-            dynamic jsonObj = JsonConvert.DeserializeObject(connectionString);
-
-            String str = (string)jsonObj.azureiot;
-
+            // JSON is parsed inside the try block, so malformed JSON returns false. A missing
+            // azureiot field makes str null, and the method returns false.
             try
             {
+                dynamic jsonObj = JsonConvert.DeserializeObject(connectionString);
+
+                String str = (string)jsonObj.azureiot;
+
                 if (!String.IsNullOrEmpty(str))
                 {
                     // An azureiot value of "true" leaves the credentials empty and returns false,
@@ -189,12 +188,12 @@ namespace GarroRel
             bool valid = false;
             hostData = new HostData();
 
-            // JSON is parsed outside the try block, so malformed JSON throws here. Inside the try,
-            // a missing numeric field fails its cast and the method returns false.
-            dynamic jsonObj = JsonConvert.DeserializeObject(textString);
-
+            // JSON is parsed inside the try block, so malformed JSON returns false, and so does a
+            // missing numeric field, which fails its cast.
             try
             {
+                dynamic jsonObj = JsonConvert.DeserializeObject(textString);
+
                 hostData.Latitude              = (double)jsonObj.latitude;
                 hostData.Longitude             = (double)jsonObj.longitude;
                 hostData.Major                 = (int)jsonObj.major;
@@ -224,8 +223,7 @@ namespace GarroRel
                 if (output.Error == FileAccess.Error.NONE)
                 {
                     // The file must hold exactly one line, containing the whole JSON document. Any
-                    // other line count leaves exitApp false and startup goes on with null
-                    // credentials.
+                    // other line count is reported as invalid settings, and the app exits.
                     if (output.ReadStrings.Count == 1)
                     {
                         _iotHubDeviceConnStr = output.ReadStrings[0];
@@ -255,6 +253,12 @@ namespace GarroRel
                         
                             exitApp = true;
                         }
+                    }
+                    else
+                    {
+                        Console.WriteLine("GetIotHubDeviceCred: Invalid MQTT broker credentials and/or host data in :\n'" + FileAccess.CurrentDirectory + "\\host_credentials.txt'");
+
+                        exitApp = true;
                     }
                 }
                 else if (output.Error == FileAccess.Error.FILE_NOT_FOUND)

@@ -4,7 +4,7 @@ namespace GarroRel
     using System.Collections.Generic;
     using System.Text;
     using SelvelorBLEDongleLibrary;
-    using SelvelorBLEDongleLibrary.SelvelorRouter;
+    using static SelvelorBLEDongleLibrary.SelvelorRouter;
 
     public static class RouterTableConsoleReport
     {
