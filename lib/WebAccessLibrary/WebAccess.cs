@@ -24,9 +24,9 @@ namespace WebAccessLibrary
             Dictionary<string, string> values = new Dictionary<string, string>()
             {
                 { "mac", fields[0] },
-                { "rssi", fields.Length > 1 ? fields[1] : "" },
-                { "tag_type", fields.Length > 2 ? fields[2] : "" },
-                { "data", fields.Length > 3 ? fields[3] : "" },
+                { "rssi", fields[1] },
+                { "tag_type", fields[2] },
+                { "data", fields[3] },
                 { "router_count", $"{selvelorRouterCount}" }
             };
 
