@@ -222,14 +222,14 @@ namespace GarroRel
 
                 if (output.Error == FileAccess.Error.NONE)
                 {
+                    bool validBrokerCred = false;
+                    bool validHostData = false;
+
                     // The file must hold exactly one line, containing the whole JSON document. Any
                     // other line count is reported as invalid settings, and the app exits.
                     if (output.ReadStrings.Count == 1)
                     {
                         _iotHubDeviceConnStr = output.ReadStrings[0];
-
-                        bool validBrokerCred = false;
-                        bool validHostData = false;
 
                         if(ExtractBrokerCredentials(_iotHubDeviceConnStr, out _mqttBrokerCred))
                         {
@@ -244,20 +244,14 @@ namespace GarroRel
 
                             validHostData = true;
                         }
-
-                        // The non-short-circuit | still reports when either part of the settings
-                        // is invalid, and the app exits.
-                        if(!validHostData | !validBrokerCred)
-                        {
-                            Console.WriteLine("GetIotHubDeviceCred: Invalid MQTT broker credentials and/or host data in :\n'" + FileAccess.CurrentDirectory + "\\host_credentials.txt'");
-                        
-                            exitApp = true;
-                        }
                     }
-                    else
+
+                    // The non-short-circuit | still reports when either part of the settings
+                    // is invalid, and the app exits.
+                    if(!validHostData | !validBrokerCred)
                     {
                         Console.WriteLine("GetIotHubDeviceCred: Invalid MQTT broker credentials and/or host data in :\n'" + FileAccess.CurrentDirectory + "\\host_credentials.txt'");
-
+                    
                         exitApp = true;
                     }
                 }
