@@ -77,7 +77,7 @@ namespace GarroRel.Tests
         [InlineData("{\"azureiot\":\"false\",\"server\":", "Invalid MQTT broker credentials")]
         [InlineData("{\"azureiot\":\"true\",\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2}", "Invalid MQTT broker credentials")]
         [InlineData("{\"azureiot\":\"false\",\"server\":\"127.0.0.1\",\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2}", "Invalid MQTT broker credentials")]
-        [InlineData("{\"azureiot\":\"false\"}\n{}", "Invalid MQTT broker credentials")]
+        [InlineData("{\"azureiot\":\"false\",\"server\":\"127.0.0.1\",\"port\":1883,\"user\":\"u\",\"password\":\"p\",\"publishTopic\":\"t\",\"subscribeTopic\":\"c\",\"publishQoS\":1,\"subscribeQoS\":1,\n\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2,\"comPort\":\"\"}", "Invalid MQTT broker credentials")]
         public void Job1_BadSettingsEndInTheProgramsOwnMessage(string settings, string message)
         {
             Proc app = _rig.RunApp(settings);
