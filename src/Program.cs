@@ -617,7 +617,7 @@ namespace GarroRel
 
             _dongle.PropertyChanged += (object s, System.ComponentModel.PropertyChangedEventArgs a) =>
             {
-                if (String.Equals(a.PropertyName, nameof(SelvelorDongleDriver.BLEDongleState).ToString()))
+                if (String.Equals(a.PropertyName, nameof(SelvelorDongleDriver.BLEDongleState)))
                 {
                     _consoleLogger?.LogInfo($"ContosoDongleDriver.PropertyChanged: BLEDongleState: " + _dongle.LastBLEDongleState.ToString() + " -> " +_dongle.BLEDongleState.ToString());
                 }
