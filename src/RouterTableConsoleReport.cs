@@ -22,11 +22,11 @@ namespace GarroRel
             // The '#' rule matches the header's length, so changing the header text resizes both
             // rules.
             int totalLength = headerString.Length;
-            string asterisk = new string('#', totalLength);
+            string rule = new string('#', totalLength);
             
-            strReport.AppendLine("\n" + asterisk);
+            strReport.AppendLine("\n" + rule);
             strReport.AppendLine(headerString);
-            strReport.AppendLine(asterisk + "\n");
+            strReport.AppendLine(rule + "\n");
 
             strReport.AppendLine("Router MAC: " + routerMac);
             // Uses the local clock in 12-hour form with an AM/PM marker and no date.
