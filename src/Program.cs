@@ -861,7 +861,7 @@ namespace GarroRel
             return Task.CompletedTask;
         }
 
-        private TimeSpan computeTimeOfDayTimespan(DateTime timeOfDay, TimeSpan scanDuration, bool previosScanTimedOut)
+        private TimeSpan computeTimeOfDayTimespan(DateTime timeOfDay, TimeSpan scanDuration, bool previousScanTimedOut)
         {
             TimeSpan ts = TimeSpan.FromSeconds(0);
 
@@ -885,7 +885,7 @@ namespace GarroRel
 
             // A negative wait is clamped to zero. After a timeout the wait is also forced to zero,
             // so the next scan starts at once instead of at the next scheduled time.
-            if (ts.Ticks < 0 | previosScanTimedOut)
+            if (ts.Ticks < 0 | previousScanTimedOut)
             {
                 ts = TimeSpan.FromSeconds(0);
             }
