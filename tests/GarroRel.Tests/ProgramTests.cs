@@ -8,8 +8,8 @@ using Xunit;
 namespace GarroRel.Tests
 {
     /// <summary>
-    /// The jobs, through the built program in a pseudo-terminal, with mosquitto, socat and the
-    /// dongle stand-in around it.
+    /// What the program does, through the built program in a pseudo-terminal, with mosquitto,
+    /// socat and the dongle stand-in around it.
     /// </summary>
     public class ProgramTests : IDisposable
     {
@@ -55,7 +55,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job1And10_StartPrintsCredentialsAndHostData_EnterCloses()
+        public void StartPrintsCredentialsAndHostData_EnterCloses()
         {
             Proc app = _rig.RunApp(_rig.Settings(_rig.NearPort));
 
@@ -78,7 +78,7 @@ namespace GarroRel.Tests
         [InlineData("{\"azureiot\":\"true\",\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2}", "Invalid MQTT broker credentials")]
         [InlineData("{\"azureiot\":\"false\",\"server\":\"127.0.0.1\",\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2}", "Invalid MQTT broker credentials")]
         [InlineData("{\"azureiot\":\"false\",\"server\":\"127.0.0.1\",\"port\":1883,\"user\":\"u\",\"password\":\"p\",\"publishTopic\":\"t\",\"subscribeTopic\":\"c\",\"publishQoS\":1,\"subscribeQoS\":1,\n\"latitude\":1,\"longitude\":2,\"major\":1,\"minor\":2,\"comPort\":\"\"}", "Invalid MQTT broker credentials")]
-        public void Job1_BadSettingsEndInTheProgramsOwnMessage(string settings, string message)
+        public void BadSettingsEndInTheProgramsOwnMessage(string settings, string message)
         {
             Proc app = _rig.RunApp(settings);
 
@@ -91,7 +91,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job2_NoComPortAndNoUsbSerialPort_NotFoundAndExits()
+        public void NoComPortAndNoUsbSerialPort_NotFoundAndExits()
         {
             Proc app = _rig.RunApp(_rig.Settings(""));
 
@@ -103,7 +103,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job3And4_DongleComesUp_EachScanReportsAndPublishesItsTags()
+        public void DongleComesUp_EachScanReportsAndPublishesItsTags()
         {
             Proc app = startConnected();
             app.WaitFor("Contoso IoT Stick found on COM Port: '" + _rig.NearPort + "'");
@@ -131,7 +131,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job5_TestCommandIsEchoedOnThePublishTopic()
+        public void TestCommandIsEchoedOnThePublishTopic()
         {
             startConnected();
 
@@ -141,7 +141,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job6_PostIntervalRepeatsScansAtThatPace()
+        public void PostIntervalRepeatsScansAtThatPace()
         {
             Proc app = startConnected();
 
@@ -155,7 +155,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job7_TimeOfDayScanEndsAtThatMinuteAndRepeatsTheNextDay()
+        public void TimeOfDayScanEndsAtThatMinuteAndRepeatsTheNextDay()
         {
             Proc app = startConnected();
             DateTime now = DateTime.Now;
@@ -173,7 +173,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job8_StopScanParksAndPublishesNothingMore()
+        public void StopScanParksAndPublishesNothingMore()
         {
             Proc app = startConnected();
             command("{\"command\":\"post_interval\",\"interval_ms\":1000,\"scan_duration_ms\":500}");
@@ -189,7 +189,7 @@ namespace GarroRel.Tests
         }
 
         [Fact]
-        public void Job9_ScanTimeoutRescansOnceTheDongleAnswersAgain()
+        public void ScanTimeoutRescansOnceTheDongleAnswersAgain()
         {
             Proc app = startConnected();
             command("{\"command\":\"post_interval\",\"interval_ms\":2000,\"scan_duration_ms\":1000}");

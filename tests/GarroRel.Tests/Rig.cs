@@ -8,7 +8,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-// The jobs' tests keep time: they run one at a time.
+// The program's tests keep time: they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GarroRel.Tests
